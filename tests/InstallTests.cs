@@ -29,12 +29,14 @@ public class InstallTests
         using (Camera camera = new Camera("10.77.0.2"))
         {
             string firmware = Path.Combine(Path.GetTempPath(), "rayfin.fw");
+            string text = Path.Combine(Path.GetTempPath(), "x.txt");
             File.WriteAllText(firmware, "firmware");
-            ProgramRun run = new ProgramRun(firmware, "/etc/hostname", "10.77.0.2");
+            File.WriteAllText(text, "text");
+            ProgramRun run = new ProgramRun(firmware, text, "10.77.0.2");
             Assert.Equal(0, run.Exit());
             Assert.Equal(Md5(firmware), Md5(Path.Combine(camera.Folder, "data/rayfin.fw")));
             Assert.DoesNotContain("Firmware update failed", run.Output);
-            Assert.Contains("Invalid File Type: ", run.Output);
+            Assert.Contains("Invalid File Type: .txt", run.Output);
         }
     }
 
