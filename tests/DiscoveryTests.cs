@@ -18,6 +18,9 @@ public class DiscoveryTests
             run.WaitFor(Prompt);
             Assert.Matches(@"\|\s*Cam1\s*\|\s*RayNxe\s*\|\s*4\.0\.123\.1\s*\|\s*10\.77\.0\.2\s*\|", run.Output);
             Assert.Matches(@"\|\s*Cam2\s*\|\s*RayNxe\s*\|\s*4\.0\.123\.1\s*\|\s*10\.77\.0\.3\s*\|", run.Output);
+
+            // The address sweep lists both again, named after their type and address.
+            Assert.Equal(2, Regex.Matches(run.Output, @"\|RayNxe at 10\.7\.\.\.\|").Count);
             run.Type(Prompt, Regex.Match(run.Output, @"\|\s*(\d+)\s*\|\s*Cam2\s*\|").Groups[1].Value);
             Assert.Equal(0, run.Exit());
             Assert.Equal("app", cam2.Read("mnt/active/app/app.txt"));
