@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Security.Cryptography;
 using Xunit;
@@ -88,7 +89,7 @@ public class InstallTests
     {
         using (MD5 md5 = MD5.Create())
         {
-            return System.BitConverter.ToString(md5.ComputeHash(File.ReadAllBytes(path)));
+            return BitConverter.ToString(md5.ComputeHash(File.ReadAllBytes(path)));
         }
     }
 }
