@@ -100,7 +100,7 @@ internal sealed partial class RayfinUpdateConsole
         ShowWindow(Process.GetCurrentProcess().MainWindowHandle, 3);
 
         ExitTimer.AutoReset = false;
-        ExitTimer.Elapsed += (s, e) => { ReadInput = false; };
+        ExitTimer.Elapsed += (s, e) => { ReadInput = true; };
 
         foreach (FileSystemInfo path in paths)
         {

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
@@ -67,6 +69,17 @@ public class DiscoveryTests
             word.Type(Prompt, "first");
             Assert.Equal(1, word.Exit());
             Assert.Contains("ERROR: That input could not be converted to a number", word.Output);
+
+            // With the reset-button port held alone by another program, that scanner never reports,
+            // and the exit timer ends the search.
+            using (Socket other = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ExclusiveAddressUse = true })
+            {
+                other.Bind(new IPEndPoint(IPAddress.Any, 8888));
+                ProgramRun held = new ProgramRun(App);
+                held.Type(Prompt, "1");
+                Assert.Equal(0, held.Exit());
+                Assert.Contains("No camera selected", held.Output);
+            }
         }
     }
 
