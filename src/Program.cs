@@ -503,10 +503,9 @@ internal sealed partial class RayfinUpdateConsole
         IEnumerable<CameraInfo> declaredCameras = await new OnoBrowser().GetCamerasAsync().ConfigureAwait(false);
 
         // The browser reports "nothing found" as a single placeholder entry; this is turned into
-        // an empty result and stops the wait loop.
+        // an empty result, and the other scanners are still waited for.
         if (declaredCameras.Count() == 1 && declaredCameras.First().Name == "No Rayfins Found")
         {
-            ReadInput = true;
             return Enumerable.Empty<CameraInfo>();
         }
         else
