@@ -769,8 +769,11 @@ internal sealed partial class RayfinUpdateConsole
         File.Delete(temp);
 
         //Extracts the first instance of rfroarr.bin
-        ZipArchiveEntry firstBin = ZipFile.OpenRead(file.FullName).Entries.FirstOrDefault(item => item.Name == "rfroarr.bin");
+        using (ZipArchive archive = ZipFile.OpenRead(file.FullName))
+        {
+            ZipArchiveEntry firstBin = archive.Entries.FirstOrDefault(item => item.Name == "rfroarr.bin");
 
-        firstBin?.ExtractToFile(temp);
+            firstBin?.ExtractToFile(temp);
+        }
     }
 }
