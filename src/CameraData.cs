@@ -25,7 +25,7 @@ internal sealed partial class RayfinUpdateConsole
             _ => CameraType.Unknown_Ray_Missing_Camera_Type,
         };
 
-        string activeRom = ADB.Shell("cat /mnt/active/app/swbuild.ver", address).First().TrimEnd();
+        string activeRom = ADB.Shell("cat /mnt/active/app/swbuild.ver 2>/dev/null", address).First().TrimEnd();
 
         return Tuple.Create(cameraType, true, address.ToString(), string.IsNullOrEmpty(romVersion) ? "(None)" : romVersion, activeRom);
     }

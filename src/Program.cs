@@ -264,7 +264,7 @@ internal sealed partial class RayfinUpdateConsole
                                 StopProgram(3, "No backup found");
                             }
 
-                            List<string> adbActiveInfo = ADB.Shell("cat /mnt/active/app/swbuild.ver", TargetAddress);
+                            List<string> adbActiveInfo = ADB.Shell("cat /mnt/active/app/swbuild.ver 2>/dev/null", TargetAddress);
 
                             // An empty or missing build file counts as the "sd" ROM being active,
                             // so the new ROM goes to "app2".

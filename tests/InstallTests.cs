@@ -10,9 +10,9 @@ public class InstallTests
     [Fact]
     public void Rom()
     {
+        string swu = ProgramRun.Package("new.swu", "rfroarr.bin", "firmware", "rom.img", "rom", "RayfinService.sh", Service + "NewRomVer: 4.0.123\n");
         using (Camera camera = new Camera("10.77.0.2"))
         {
-            string swu = ProgramRun.Package("new.swu", "rfroarr.bin", "firmware", "rom.img", "rom", "RayfinService.sh", Service + "NewRomVer: 4.0.123\n");
             ProgramRun run = new ProgramRun(swu, "10.77.0.2");
             Assert.Equal(0, run.Exit());
             Assert.True(camera.Read("data/push_cowabunga") != null, run.Output);
@@ -21,6 +21,16 @@ public class InstallTests
             Assert.Equal("app2", camera.Read("mnt/active/app/swbuild.ver").Trim());
             Assert.Equal("NXE", camera.Read("data/DefaultService.txt").Trim());
             Assert.Equal("reboot\n", camera.Read("reboots"));
+        }
+
+        // A camera without a build file counts as running "sd", which the ROM leaves alone.
+        using (Camera camera = new Camera("10.77.0.2"))
+        {
+            File.Delete(Path.Combine(camera.Folder, "mnt/sd/app/swbuild.ver"));
+            ProgramRun run = new ProgramRun(swu, "10.77.0.2");
+            Assert.Equal(0, run.Exit());
+            Assert.Equal("app2", camera.Read("mnt/active/app/swbuild.ver").Trim());
+            Assert.Equal(Service, camera.Read("mnt/sd/app/RayfinService.sh"));
         }
     }
 
