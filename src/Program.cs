@@ -259,7 +259,7 @@ internal sealed partial class RayfinUpdateConsole
                         {
                             // The install is refused when the backup folder on the camera lists
                             // nothing, so there is always something to fall back to.
-                            if (string.IsNullOrEmpty(ADB.Shell("ls /dev/sde1/RayfinBackup/", TargetAddress).First().TrimEnd()))
+                            if (string.IsNullOrEmpty(ADB.Shell("ls /dev/sde1/RayfinBackup/ 2>/dev/null", TargetAddress).First().TrimEnd()))
                             {
                                 StopProgram(3, "No backup found");
                             }

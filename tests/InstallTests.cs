@@ -86,6 +86,10 @@ public class InstallTests
             ProgramRun noBackup = new ProgramRun(ProgramRun.Package("new.swu", "RayfinService.sh", Service), "10.77.0.2");
             Assert.Equal(3, noBackup.Exit());
             Assert.Contains("No backup found", noBackup.Output);
+
+            // A missing backup folder lists nothing too.
+            Directory.Delete(Path.Combine(camera.Folder, "dev/sde1/RayfinBackup"));
+            Assert.Equal(3, new ProgramRun(ProgramRun.Package("new.swu", "RayfinService.sh", Service), "10.77.0.2").Exit());
             Assert.Null(camera.Read("reboots"));
         }
 
