@@ -83,13 +83,14 @@ public class InstallTests
             Assert.Contains("cannot change to the backup ROM directly", old.Output);
 
             File.Delete(Path.Combine(camera.Folder, "dev/sde1/RayfinBackup/backup.swu"));
-            ProgramRun noBackup = new ProgramRun(ProgramRun.Package("new.swu", "RayfinService.sh", Service), "10.77.0.2");
+            string rom = ProgramRun.Package("new.swu", "RayfinService.sh", Service);
+            ProgramRun noBackup = new ProgramRun(rom, "10.77.0.2");
             Assert.Equal(3, noBackup.Exit());
             Assert.Contains("No backup found", noBackup.Output);
 
             // A missing backup folder lists nothing too.
             Directory.Delete(Path.Combine(camera.Folder, "dev/sde1/RayfinBackup"));
-            Assert.Equal(3, new ProgramRun(ProgramRun.Package("new.swu", "RayfinService.sh", Service), "10.77.0.2").Exit());
+            Assert.Equal(3, new ProgramRun(rom, "10.77.0.2").Exit());
             Assert.Null(camera.Read("reboots"));
         }
 

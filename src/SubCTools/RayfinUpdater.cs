@@ -52,8 +52,8 @@ namespace SubCTools.Extras.Updaters
         {
             Connect(address);
 
-            // The ROM goes into the slot that is not active; an empty or missing build file counts as
-            // "sd", so cat's error text is dropped.
+            // The ROM goes into the slot that is not active; an empty or missing build file counts
+            // as "sd", so cat's error text is dropped.
             string active = ADB.Shell("cat /mnt/active/app/swbuild.ver 2>/dev/null", address).First().TrimEnd();
             string slot = string.IsNullOrEmpty(active) || active == "sd" ? "app2" : "sd";
 
