@@ -117,7 +117,7 @@ internal sealed partial class RayfinUpdateConsole
         {
             Console.WriteLine($"No IP Address specified, Scanning...");
 
-            GetCameraTask2();
+            ScanForCameras();
 
             if (RayfinsFound && !ReadInput)
             {
@@ -622,7 +622,7 @@ internal sealed partial class RayfinUpdateConsole
         Console.WriteLine(drawnDivider);
     }
 
-    private static void GetCameraTask2()
+    private static void ScanForCameras()
     {
         bool onoFinished = false;
         bool eventFinished = false;
