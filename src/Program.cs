@@ -406,19 +406,19 @@ internal sealed partial class RayfinUpdateConsole
         StopProgram(0, string.Empty);
     }
 
-    private static string TrimAndPad(string a, int b)
+    private static string TrimAndPad(string text, int width)
     {
-        // Text longer than the width is cut and given "..." so it stays exactly b characters; b
-        // must be at least 3 for the cut to work.
-        a = a.Length > b ? a.Substring(0, b - 3) + "..." : a;
-        if (string.IsNullOrEmpty(a))
+        // Text longer than the width is cut and given "..." so it stays exactly width characters;
+        // the width must be at least 3 for the cut to work.
+        text = text.Length > width ? text.Substring(0, width - 3) + "..." : text;
+        if (string.IsNullOrEmpty(text))
         {
-            return new string(' ', b);
+            return new string(' ', width);
         }
 
         // This centres the text, with any odd space on the left: "ab" in width 5 pads right to 4,
         // then left to 5, giving " ab  ".
-        return a.PadRight(b - ((b - a.Length) / 2)).PadLeft(b);
+        return text.PadRight(width - ((width - text.Length) / 2)).PadLeft(width);
     }
 
     private static void PrintResults()
@@ -429,16 +429,16 @@ internal sealed partial class RayfinUpdateConsole
         PrintDivider(new int[] { 5, 17, 14, 21, 17 });
         for (int i = 0; i < Cameras.Count; i++)
         {
-            string modchoice = string.Empty;
+            string generationSuffix = string.Empty;
             if (Cameras[i].Generation == "app2" && Cameras[i].CameraType != CameraType.Unknown_Ray_Missing_Camera_Type)
             {
-                modchoice = " (" + Cameras[i].Generation + ")";
+                generationSuffix = " (" + Cameras[i].Generation + ")";
             }
 
             PrintRow(
                 ((i + 1).ToString(), 5),
                 (Cameras[i].PreferredName.Replace("SubC[ONO]_", string.Empty), 17),
-                (Cameras[i].IsOnline ? Cameras[i].CameraType.ToString() + modchoice : "(Offline)", 14),
+                (Cameras[i].IsOnline ? Cameras[i].CameraType.ToString() + generationSuffix : "(Offline)", 14),
                 (Cameras[i].RomVersion == "(None)" ? "Unknown Name" : Cameras[i].RomVersion, 21),
                 (((Dictionary<string, string>)Cameras[i].TCPAddress)["IPAddress"], 17)
                 );
