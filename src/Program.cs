@@ -104,7 +104,7 @@ internal sealed partial class RayfinUpdateConsole
 
         foreach (FileSystemInfo path in paths)
         {
-            if (path != null && path.GetType() == typeof(FileInfo) && path.Exists && ((FileInfo)path).Extension.Equals(@".swu", StringComparison.InvariantCultureIgnoreCase))
+            if (path != null && path.GetType() == typeof(FileInfo) && path.Exists && path.Extension.Equals(@".swu", StringComparison.InvariantCultureIgnoreCase))
             {
                 string modChoice = GetFileProperty(path as FileInfo, @"(\S{3,})_V\d.\d:");
                 string modVersion = GetFileProperty(path as FileInfo, @"V(\d.\d.\d{3}.\d):");
@@ -133,7 +133,7 @@ internal sealed partial class RayfinUpdateConsole
                 {
                     if (targetnumber > 0 && targetnumber <= Cameras.Count)
                     {
-                        if (IPAddress.TryParse(((Dictionary<string, string>)Cameras[targetnumber - 1].TCPAddress)["IPAddress"], out IPAddress addr))
+                        if (IPAddress.TryParse(Cameras[targetnumber - 1].TCPAddress["IPAddress"], out IPAddress addr))
                         {
                             if (Cameras[targetnumber - 1].IsOnline)
                             {
@@ -291,7 +291,7 @@ internal sealed partial class RayfinUpdateConsole
                             // stops here, while 3.4.5 or newer continues.
                             if (!newRomInfoInSwu.Contains(newRom))
                             {
-                                System.Text.RegularExpressions.Match swuInfoMatch = Regex.Match(modVersion, @"(\d*\.\d.\d*.\d*)");
+                                Match swuInfoMatch = Regex.Match(modVersion, @"(\d*\.\d.\d*.\d*)");
 
                                 if (!swuInfoMatch.Success)
                                 {
@@ -440,7 +440,7 @@ internal sealed partial class RayfinUpdateConsole
                 (Cameras[i].PreferredName.Replace("SubC[ONO]_", string.Empty), 17),
                 (Cameras[i].IsOnline ? Cameras[i].CameraType.ToString() + generationSuffix : "(Offline)", 14),
                 (Cameras[i].RomVersion == "(None)" ? "Unknown Name" : Cameras[i].RomVersion, 21),
-                (((Dictionary<string, string>)Cameras[i].TCPAddress)["IPAddress"], 17)
+                (Cameras[i].TCPAddress["IPAddress"], 17)
                 );
         }
 
