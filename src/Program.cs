@@ -74,8 +74,7 @@ internal sealed partial class RayfinUpdateConsole
             }
             else if (Directory.Exists(arg))
             {
-                DirectoryInfo newdir = new DirectoryInfo(arg);
-                paths.Add(newdir);
+                paths.Add(new DirectoryInfo(arg));
             }
             else
             {
@@ -115,7 +114,7 @@ internal sealed partial class RayfinUpdateConsole
 
         if (Address == null)
         {
-            Console.WriteLine($"No IP Address specified, Scanning...");
+            Console.WriteLine("No IP Address specified, Scanning...");
 
             ScanForCameras();
 
@@ -127,9 +126,7 @@ internal sealed partial class RayfinUpdateConsole
                 Console.WriteLine();
                 Console.WriteLine($"{Cameras.Count} camera(s) found, enter a camera number [1-{Cameras.Count + 1}]:");
 
-                string targetnumberstring = Console.ReadLine();
-
-                if (int.TryParse(targetnumberstring, out int targetnumber))
+                if (int.TryParse(Console.ReadLine(), out int targetnumber))
                 {
                     if (targetnumber > 0 && targetnumber <= Cameras.Count)
                     {
@@ -511,7 +508,7 @@ internal sealed partial class RayfinUpdateConsole
         else
         {
             return declaredCameras;
-        };
+        }
     }
 
     private static async Task<IEnumerable<CameraInfo>> GetRayfinScannerCameraTask()
@@ -539,13 +536,12 @@ internal sealed partial class RayfinUpdateConsole
         // that GetCameraData fills in later.
         foreach (IPAddress rf in RayfinScanner.GetRayfins().Result)
         {
-            CameraInfo newInfo = new CameraInfo
+            rfs.Add(new CameraInfo
             {
                 Name = "Unknown Name",
                 TCPAddress = new SubCTools.Models.EthernetAddress(rf, 8888, string.Empty),
                 CameraType = CameraType.Unknown_Ray_Missing_Camera_Type,
-            };
-            rfs.Add(newInfo);
+            });
         }
 
         return rfs;
@@ -580,8 +576,7 @@ internal sealed partial class RayfinUpdateConsole
 
     private static void PrintDivider(int divideWidth)
     {
-        string drawOut = $"{new string('-', divideWidth)}";
-        Console.WriteLine(drawOut);
+        Console.WriteLine(new string('-', divideWidth));
     }
 
     private static void PrintRow(params string[] items)
@@ -758,7 +753,6 @@ internal sealed partial class RayfinUpdateConsole
         }
 
         Cameras.Sort(new SubCTools.Helpers.CameraInfoComparer());
-        return;
     }
 
     private static void ExtractOnly(FileInfo file)
